@@ -1,0 +1,6 @@
+using System.Collections.Generic;
+
+internal class NameTable
+{
+	internal static Dictionary<string, int> Entries;
+}

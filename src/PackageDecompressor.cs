@@ -1,0 +1,138 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+
+public static class PackageDecompressor
+{
+	static uint U32 (byte[] d, int p) { return BitConverter.ToUInt32 (d, p); }
+	static int I32 (byte[] d, int p) { return BitConverter.ToInt32 (d, p); }
+
+	// SAFE: Decompress ONLY UE3-compressed packages.
+	// Anything else returned unchanged so the game can't break.
+	public static byte[] Decompress (byte[] d)
+	{
+		if (d.Length < 40 || U32 (d, 0) != 2653586369u) return d;
+		int hs = I32 (d, 12);
+		int hp = 16 + Math.Abs (hs);
+		uint flags = U32 (d, hp);
+		if ((flags & 33554432u) == 0) return d; // not compressed
+		// find the chunk table by scanning for a consistent
+		// (compression flags, chunk count, chunk records) structure
+		int jp = -1; int natCk = 0; int ncCk = 0;
+		for (int off = hp + 28; off < Math.Min (d.Length - 16, hp + 200); off++) {
+			uint ci = U32 (d, off); uint ccckh = U32 (d, off + 4);
+			if (ci == 0 || ci == 1 || ci == 2 || ci == 4) {
+				if (ccckh < 4096 && (ci != 0 || ccckh != 0)) {
+					bool good = ccckh > 0 && off + 8 + 16 * ccckh <= d.Length;
+					if (good) {
+						for (int i = 0; i < ccckh && good; i++) {
+							var oo = U32 (d, off+8+16*i+4); var cc = U32 (d, off+8+16*i+8); var cs = U32 (d, off+8+16*i+12);
+							if (!(cc>0 && cc<d.Length && cs>0 && cs<d.Length && oo<0x80000000)) good=false;
+						}
+						if (good) { for (int i=0;i+1<ccckh && good; i++){ int e=off+8+16*i, n=e+16; if (U32(d,n)!=U32(d,e)+U32(d,e+4) || U32(d,n+8)!=U32(d,e+8)+U32(d,e+12)) good=false; }
+						 if ((long)U32(d,off+16) < off+8+16L*ccckh) good=false;}
+						if (good) { jp = off; natCk = (int)ci; ncCk = (int)ccckh; break; }
+					}
+				}
+			}
+		}
+		if (jp < 0) return d;
+		int numC = ncCk;
+		int[] cp = new int[numC]; int[] cj = new int[numC];
+		for (int i = 0; i < numC; i++) { cp[i] = I32 (d, jp + 8 + 16*i); cj[i] = I32 (d, jp + 8 + 16*i + 8); }
+		int metaPos = jp + 8 + 16 * numC;
+		int sufOff = cj[0];
+		if (sufOff < metaPos || sufOff > d.Length) throw new Exception ("bad package header");
+		// rebuild: header, zeroed compression flags and chunk count, rest of summary, then chunks
+		MemoryStream sb = new MemoryStream ();
+		sb.Write (d, 0, jp);
+		sb.Write (new byte[8], 0, 8);
+		sb.Write (d, metaPos, sufOff - metaPos);
+		if (sb.Length != cp[0]) throw new Exception ("bad package header");
+		for (int i = 0; i < numC; i++) {
+			if (sb.Length != cp[i]) throw new Exception ("bad chunk table");
+			int ocoff = cj[i];
+			if (ocoff < 0 || ocoff > d.Length - 16) throw new Exception ("bad chunk table");
+			int hcs = I32 (d, ocoff+4); int ucc = I32 (d, ocoff+12);
+			if (hcs <= 0 || ucc < 0) throw new Exception ("bad chunk header");
+			int nb = (int)(((long)ucc + hcs - 1) / hcs);
+			if ((long)ocoff + 16 + 8L * nb > d.Length) throw new Exception ("bad chunk header");
+			int pos = ocoff + 16 + 8 * nb;
+			long left = ucc;
+			for (int b = 0; b < nb; b++) {
+				int blen = I32 (d, ocoff+16+8*b);
+				int ulen = I32 (d, ocoff+16+8*b+4);
+				if (blen < 0 || ulen < 0 || ulen > hcs || ulen > left || (long)pos + blen > d.Length) throw new Exception ("bad chunk block");
+				if (natCk == 1 && blen < 2) throw new Exception ("bad chunk block");
+				left -= ulen;
+				if (natCk == 2) { byte[] db = new byte[ulen]; Lzo1x (d, pos, blen, db, ulen); sb.Write (db, 0, ulen); }
+					else if (natCk == 1) { using (var ds = new DeflateStream (new MemoryStream (d, pos + 2, blen - 2), CompressionMode.Decompress)) { byte[] db = new byte[ulen]; int rd=0; while(rd<ulen){int c=ds.Read(db,rd,ulen-rd); if(c<=0)break; rd+=c;} sb.Write(db,0,ulen); } }
+					else throw new Exception ("compression " + natCk);
+ 				pos += blen;
+			}
+		}
+		{
+			byte[] outp = sb.ToArray ();
+	// Rewrite package flags: clear compressed flag (0x02000000), keep rest
+			{
+				uint ofl = flags & 4261412863u; // ~33554432
+				Array.Copy (BitConverter.GetBytes (ofl), 0, outp, hp, 4);
+				return outp;
+			}
+		}
+	}
+
+	// LZO1X decompressor
+	static void Lzo1x (byte[] src, int ip, int ilen, byte[] dst, int olen)
+	{
+		int op = 0;
+		int t, m_pos;
+		int state = 0;
+		int trail;
+		if (ip < 0 || ilen <= 0 || (long)ip + ilen > src.Length || olen < 0 || olen > dst.Length) throw new Exception ("bad compressed block");
+		if (src[ip] > 17) {
+			t = src[ip++] - 17;
+			for (int k=0;k<t;k++) dst[op++] = src[ip++];
+			state = t < 4 ? t : 4;
+		}
+		for (;;) {
+			t = src[ip++];
+			if (t < 16) {
+				if (state == 0) {
+					if (t == 0) { while (src[ip] == 0) { t += 255; ip++; } t += 15 + src[ip++]; }
+					for (int k=0;k<t+3;k++) dst[op++] = src[ip++];
+					state = 4;
+					continue;
+				}
+				trail = t & 3;
+				if (state == 4) { m_pos = op - 0x801 - (t >> 2) - (src[ip++] << 2); dst[op]=dst[m_pos]; dst[op+1]=dst[m_pos+1]; dst[op+2]=dst[m_pos+2]; op+=3; }
+					else { m_pos = op - 1 - (t >> 2) - (src[ip++] << 2); dst[op]=dst[m_pos]; dst[op+1]=dst[m_pos+1]; op+=2; }
+			}
+			else {
+				if (t >= 64) { trail = t & 3; m_pos = op - 1 - ((t >> 2) & 7) - (src[ip++] << 3); t = (t >> 5) - 1 + 2; }
+				else if (t >= 32) {
+					t &= 31;
+					if (t == 0) { while (src[ip] == 0) { t += 255; ip++; } t += 31 + src[ip++]; }
+					trail = src[ip] & 3;
+					m_pos = op - 1 - ((src[ip] >> 2) + (src[ip+1] << 6));
+					ip += 2;
+					t += 2;
+				}
+				else {
+					m_pos = op - ((t & 8) << 11);
+					t &= 7;
+					if (t == 0) { while (src[ip] == 0) { t += 255; ip++; } t += 7 + src[ip++]; }
+					trail = src[ip] & 3;
+					m_pos -= (src[ip] >> 2) + (src[ip+1] << 6);
+					ip += 2;
+					if (m_pos == op) return; // EOF
+					m_pos -= 0x4000;
+					t += 2;
+				}
+				for (int k=0;k<t;k++) dst[op++] = dst[m_pos++];
+			}
+			for (int k=0;k<trail;k++) dst[op++] = src[ip++];
+			state = trail;
+		}
+	}
+}
