@@ -13,7 +13,7 @@ public static class PackageDecompressor
 	{
 		if (d.Length < 40 || U32 (d, 0) != 2653586369u) return d;
 		int hs = I32 (d, 12);
-		int hp = 16 + Math.Abs (hs);
+		int hp = 16 + (hs < 0 ? -2 * hs : hs);
 		uint flags = U32 (d, hp);
 		if ((flags & 33554432u) == 0) return d; // not compressed
 		// find the chunk table by scanning for a consistent

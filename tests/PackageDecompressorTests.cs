@@ -9,7 +9,7 @@ using Xunit;
 
 public class PackageDecompressorTests
 {
-	const int Table = 53; // tag, version, header size, "None" name, flags, 28 other bytes
+	const int Table = 53; // tag, version, header size, "None" name in ANSI, flags, 28 other bytes
 
 	[DllImport ("liblzo2.so.2")]
 	static extern int lzo1x_1_compress (byte[] src, nuint srcLen, byte[] dst, ref nuint dstLen, byte[] wrk);
@@ -38,7 +38,7 @@ public class PackageDecompressorTests
 	}
 
 	// the package of body, compressed in chunks of 128 KiB and blocks of 64 KiB; compression 0 is the plain package
-	static byte[] Pack (int compression, byte[] body)
+	static byte[] Pack (int compression, byte[] body, bool wide = false)
 	{
 		var chunks = new List<byte[]> ();
 		for (int at = 0; compression != 0 && at < body.Length; at += 0x20000) {
@@ -53,7 +53,8 @@ public class PackageDecompressorTests
 		}
 		var w = new BinaryWriter (new MemoryStream ());
 		w.Write (0x9E2A83C1u); w.Write (0L);
-		w.Write (5); w.Write (Encoding.ASCII.GetBytes ("None\0"));
+		if (wide) { w.Write (-5); w.Write (Encoding.Unicode.GetBytes ("None\0")); }
+		else { w.Write (5); w.Write (Encoding.ASCII.GetBytes ("None\0")); }
 		w.Write (compression == 0 ? 8u : 0x02000008u);
 		w.Write (Enumerable.Repeat ((byte)255, 28).ToArray ());
 		w.Write (compression); w.Write (chunks.Count);
@@ -70,12 +71,13 @@ public class PackageDecompressorTests
 	}
 
 	[Theory]
-	[InlineData (1)]
-	[InlineData (2)]
-	public void DecompressesToThePlainPackage (int compression)
+	[InlineData (1, false)]
+	[InlineData (2, false)]
+	[InlineData (1, true)]
+	public void DecompressesToThePlainPackage (int compression, bool wide)
 	{
 		var body = Body ();
-		Assert.Equal (Pack (0, body), PackageDecompressor.Decompress (Pack (compression, body)));
+		Assert.Equal (Pack (0, body, wide), PackageDecompressor.Decompress (Pack (compression, body, wide)));
 	}
 
 	[Fact]
