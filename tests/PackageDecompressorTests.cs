@@ -53,8 +53,7 @@ public class PackageDecompressorTests
 		}
 		var w = new BinaryWriter (new MemoryStream ());
 		w.Write (0x9E2A83C1u); w.Write (0L);
-		if (wide) { w.Write (-5); w.Write (Encoding.Unicode.GetBytes ("None\0")); }
-		else { w.Write (5); w.Write (Encoding.ASCII.GetBytes ("None\0")); }
+		w.Write (wide ? -5 : 5); w.Write ((wide ? Encoding.Unicode : Encoding.ASCII).GetBytes ("None\0"));
 		w.Write (compression == 0 ? 8u : 0x02000008u);
 		w.Write (Enumerable.Repeat ((byte)255, 28).ToArray ());
 		w.Write (compression); w.Write (chunks.Count);
