@@ -18,34 +18,33 @@ public static class PackageDecompressor
 		if ((flags & 33554432u) == 0) return d; // not compressed
 		// find the chunk table by scanning for a consistent
 		// (compression flags, chunk count, chunk records) structure
-		int jp = -1; int natCk = 0; int ncCk = 0;
+		int tablePos = -1; int compression = 0; int numC = 0;
 		for (int off = hp + 28; off < Math.Min (d.Length - 16, hp + 200); off++) {
-			uint ci = U32 (d, off); uint ccckh = U32 (d, off + 4);
+			uint ci = U32 (d, off); uint count = U32 (d, off + 4);
 			if (ci == 0 || ci == 1 || ci == 2 || ci == 4) {
-				if (ccckh < 4096 && (ci != 0 || ccckh != 0)) {
-					bool good = ccckh > 0 && off + 8 + 16 * ccckh <= d.Length;
+				if (count < 4096 && (ci != 0 || count != 0)) {
+					bool good = count > 0 && off + 8 + 16 * count <= d.Length;
 					if (good) {
-						for (int i = 0; i < ccckh && good; i++) {
+						for (int i = 0; i < count && good; i++) {
 							var oo = U32 (d, off+8+16*i+4); var cc = U32 (d, off+8+16*i+8); var cs = U32 (d, off+8+16*i+12);
 							if (!(cc>0 && cc<d.Length && cs>0 && cs<d.Length && oo<0x80000000)) good=false;
 						}
-						if (good) { for (int i=0;i+1<ccckh && good; i++){ int e=off+8+16*i, n=e+16; if (U32(d,n)!=U32(d,e)+U32(d,e+4) || U32(d,n+8)!=U32(d,e+8)+U32(d,e+12)) good=false; }
-						 if ((long)U32(d,off+16) < off+8+16L*ccckh) good=false;}
-						if (good) { jp = off; natCk = (int)ci; ncCk = (int)ccckh; break; }
+						if (good) { for (int i=0;i+1<count && good; i++){ int e=off+8+16*i, n=e+16; if (U32(d,n)!=U32(d,e)+U32(d,e+4) || U32(d,n+8)!=U32(d,e+8)+U32(d,e+12)) good=false; }
+						 if ((long)U32(d,off+16) < off+8+16L*count) good=false;}
+						if (good) { tablePos = off; compression = (int)ci; numC = (int)count; break; }
 					}
 				}
 			}
 		}
-		if (jp < 0) return d;
-		int numC = ncCk;
+		if (tablePos < 0) return d;
 		int[] cp = new int[numC]; int[] cj = new int[numC];
-		for (int i = 0; i < numC; i++) { cp[i] = I32 (d, jp + 8 + 16*i); cj[i] = I32 (d, jp + 8 + 16*i + 8); }
-		int metaPos = jp + 8 + 16 * numC;
+		for (int i = 0; i < numC; i++) { cp[i] = I32 (d, tablePos + 8 + 16*i); cj[i] = I32 (d, tablePos + 8 + 16*i + 8); }
+		int metaPos = tablePos + 8 + 16 * numC;
 		int sufOff = cj[0];
 		if (sufOff < metaPos || sufOff > d.Length) throw new Exception ("bad package header");
 		// rebuild: header, zeroed compression flags and chunk count, rest of summary, then chunks
 		MemoryStream sb = new MemoryStream ();
-		sb.Write (d, 0, jp);
+		sb.Write (d, 0, tablePos);
 		sb.Write (new byte[8], 0, 8);
 		sb.Write (d, metaPos, sufOff - metaPos);
 		if (sb.Length != cp[0]) throw new Exception ("bad package header");
@@ -63,11 +62,11 @@ public static class PackageDecompressor
 				int blen = I32 (d, ocoff+16+8*b);
 				int ulen = I32 (d, ocoff+16+8*b+4);
 				if (blen < 0 || ulen < 0 || ulen > hcs || ulen > left || (long)pos + blen > d.Length) throw new Exception ("bad chunk block");
-				if (natCk == 1 && blen < 2) throw new Exception ("bad chunk block");
+				if (compression == 1 && blen < 2) throw new Exception ("bad chunk block");
 				left -= ulen;
-				if (natCk == 2) { byte[] db = new byte[ulen]; Lzo1x (d, pos, blen, db, ulen); sb.Write (db, 0, ulen); }
-					else if (natCk == 1) { using (var ds = new DeflateStream (new MemoryStream (d, pos + 2, blen - 2), CompressionMode.Decompress)) { byte[] db = new byte[ulen]; int rd=0; while(rd<ulen){int c=ds.Read(db,rd,ulen-rd); if(c<=0)break; rd+=c;} sb.Write(db,0,ulen); } }
-					else throw new Exception ("compression " + natCk);
+				if (compression == 2) { byte[] db = new byte[ulen]; Lzo1x (d, pos, blen, db, ulen); sb.Write (db, 0, ulen); }
+					else if (compression == 1) { using (var ds = new DeflateStream (new MemoryStream (d, pos + 2, blen - 2), CompressionMode.Decompress)) { byte[] db = new byte[ulen]; int rd=0; while(rd<ulen){int c=ds.Read(db,rd,ulen-rd); if(c<=0)break; rd+=c;} sb.Write(db,0,ulen); } }
+					else throw new Exception ("compression " + compression);
  				pos += blen;
 			}
 		}
