@@ -37,31 +37,31 @@ public static class PackageDecompressor
 			}
 		}
 		if (tablePos < 0) return d;
-		int[] cp = new int[numC]; int[] cj = new int[numC];
-		for (int i = 0; i < numC; i++) { cp[i] = I32 (d, tablePos + 8 + 16*i); cj[i] = I32 (d, tablePos + 8 + 16*i + 8); }
+		int[] outOff = new int[numC]; int[] chunkOff = new int[numC];
+		for (int i = 0; i < numC; i++) { outOff[i] = I32 (d, tablePos + 8 + 16*i); chunkOff[i] = I32 (d, tablePos + 8 + 16*i + 8); }
 		int metaPos = tablePos + 8 + 16 * numC;
-		int sufOff = cj[0];
+		int sufOff = chunkOff[0];
 		if (sufOff < metaPos || sufOff > d.Length) throw new Exception ("bad package header");
 		// rebuild: header, zeroed compression flags and chunk count, rest of summary, then chunks
 		MemoryStream sb = new MemoryStream ();
 		sb.Write (d, 0, tablePos);
 		sb.Write (new byte[8], 0, 8);
 		sb.Write (d, metaPos, sufOff - metaPos);
-		if (sb.Length != cp[0]) throw new Exception ("bad package header");
+		if (sb.Length != outOff[0]) throw new Exception ("bad package header");
 		for (int i = 0; i < numC; i++) {
-			if (sb.Length != cp[i]) throw new Exception ("bad chunk table");
-			int ocoff = cj[i];
+			if (sb.Length != outOff[i]) throw new Exception ("bad chunk table");
+			int ocoff = chunkOff[i];
 			if (ocoff < 0 || ocoff > d.Length - 16) throw new Exception ("bad chunk table");
-			int hcs = I32 (d, ocoff+4); int ucc = I32 (d, ocoff+12);
-			if (hcs <= 0 || ucc < 0) throw new Exception ("bad chunk header");
-			int nb = (int)(((long)ucc + hcs - 1) / hcs);
+			int blockSize = I32 (d, ocoff+4); int unpacked = I32 (d, ocoff+12);
+			if (blockSize <= 0 || unpacked < 0) throw new Exception ("bad chunk header");
+			int nb = (int)(((long)unpacked + blockSize - 1) / blockSize);
 			if ((long)ocoff + 16 + 8L * nb > d.Length) throw new Exception ("bad chunk header");
 			int pos = ocoff + 16 + 8 * nb;
-			long left = ucc;
+			long left = unpacked;
 			for (int b = 0; b < nb; b++) {
 				int blen = I32 (d, ocoff+16+8*b);
 				int ulen = I32 (d, ocoff+16+8*b+4);
-				if (blen < 0 || ulen < 0 || ulen > hcs || ulen > left || (long)pos + blen > d.Length) throw new Exception ("bad chunk block");
+				if (blen < 0 || ulen < 0 || ulen > blockSize || ulen > left || (long)pos + blen > d.Length) throw new Exception ("bad chunk block");
 				if (compression == 1 && blen < 2) throw new Exception ("bad chunk block");
 				left -= ulen;
 				if (compression == 2) { byte[] db = new byte[ulen]; Lzo1x (d, pos, blen, db, ulen); sb.Write (db, 0, ulen); }
