@@ -30,7 +30,7 @@ public static class PackageDecompressor
 							if (!(cc>0 && cc<d.Length && cs>0 && cs<d.Length && oo<0x80000000)) good=false;
 						}
 						if (good) { for (int i=0;i+1<count && good; i++){ int e=off+8+16*i, n=e+16; if (U32(d,n)!=U32(d,e)+U32(d,e+4) || U32(d,n+8)!=U32(d,e+8)+U32(d,e+12)) good=false; }
-						 if ((long)U32(d,off+16) < off+8+16L*count) good=false;}
+						 if (U32(d,off+16) < off+8+16L*count) good=false;}
 						if (good) { tablePos = off; compression = (int)ci; numC = (int)count; break; }
 					}
 				}
@@ -74,8 +74,7 @@ public static class PackageDecompressor
 			byte[] outp = sb.ToArray ();
 	// Rewrite package flags: clear compressed flag (0x02000000), keep rest
 			{
-				uint ofl = flags & 4261412863u; // ~33554432
-				Array.Copy (BitConverter.GetBytes (ofl), 0, outp, hp, 4);
+				Array.Copy (BitConverter.GetBytes (flags & ~33554432u), 0, outp, hp, 4);
 				return outp;
 			}
 		}
